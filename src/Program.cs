@@ -29,7 +29,7 @@ namespace CleanSPMC
             // Get the subkeys
             foreach (var subKey in RK.GetSubKeyNames())
             {
-                RegistryKey s = RK.OpenSubKey(subKey, true);
+                RegistryKey s = RK.OpenSubKey(subKey);
 
                 string[] LowerFilters, NewLowerFilters;
 
@@ -71,6 +71,11 @@ namespace CleanSPMC
                             cleaned++;
                         }
                         catch (System.IO.IOException E)
+                        {
+                            Console.WriteLine("{0}: {1}", E.GetType().Name, E.Message);
+                            return 2;
+                        }
+                        catch (System.Security.SecurityException E)
                         {
                             Console.WriteLine("{0}: {1}", E.GetType().Name, E.Message);
                             return 2;
