@@ -31,19 +31,19 @@ namespace CleanSPMC
             {
                 RegistryKey s = RK.OpenSubKey(subKey);
 
-                string[] LowerFilters, NewLowerFilters;
+                string[] UpperFilters, NewUpperFilters;
 
                 // Check for upperfilters
-                LowerFilters = (String[])s.GetValue("UpperFilters");
-                if (LowerFilters != null)
+                UpperFilters = (String[])s.GetValue("UpperFilters");
+                if (UpperFilters != null)
                 {
                     Console.WriteLine("UpperFilter found for " + s.GetValue(""));
 
                     // Calculate size of new key
                     int new_size = 0;
                     bool found = false;
-                    foreach (var lf in LowerFilters) {
-                        if (lf.ToUpper()!="HHDSPMC")
+                    foreach (var filter in UpperFilters) {
+                        if (filter.ToUpper()!="HHDSPMC")
                             new_size++;
                         else
                             found = true;
@@ -52,21 +52,21 @@ namespace CleanSPMC
                     if (found)
                     {
                         Console.WriteLine(">> hhdspmc filter found");
-                        NewLowerFilters = new string[new_size];
+                        NewUpperFilters = new string[new_size];
 
                         // Create new list of upperfilters
                         int q = 0;
-                        foreach (var lf in LowerFilters)
+                        foreach (var filter in UpperFilters)
                         {
-                            if (lf.ToUpper() != "HHDSPMC")
-                                NewLowerFilters[q++] = lf;
+                            if (filter.ToUpper() != "HHDSPMC")
+                                NewUpperFilters[q++] = filter;
                         }
 
                         // Write new upperfilters to registry
                         try
                         {
                             RegistryKey W = RK.OpenSubKey(subKey, true);
-                            W.SetValue("UpperFilters", NewLowerFilters);
+                            W.SetValue("UpperFilters", NewUpperFilters);
                             Console.WriteLine(">> hhdspmc filter removed successfully");
                             cleaned++;
                         }
